@@ -8,13 +8,13 @@ using Microsoft.Data.Sqlite;
 namespace AnyPaste.Core.Database;
 
 /// <summary>Outcome of saving a clip.</summary>
-public abstract record SaveOutcome
+public abstract record SaveOutcome(long Id)
 {
     /// <summary>A brand-new clip was inserted.</summary>
-    public sealed record Inserted(long Id) : SaveOutcome;
+    public sealed record Inserted(long Id) : SaveOutcome(Id);
 
     /// <summary>An identical clip exists; its create_time was bumped instead.</summary>
-    public sealed record Deduplicated(long Id) : SaveOutcome;
+    public sealed record Deduplicated(long Id) : SaveOutcome(Id);
 }
 
 /// <summary>

@@ -43,7 +43,7 @@ public sealed class PushSessions
     // Records one chunk; true iff that made the set complete. A complete session
     // is removed — the caller holds the returned reference and goes on to build
     // the paste.
-    public (Session, bool Complete)? MarkReceived(long pasteId, string token, int chunkIndex)
+    public (Session Session, bool Complete)? MarkReceived(long pasteId, string token, int chunkIndex)
     {
         lock (_gate)
         {

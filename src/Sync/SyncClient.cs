@@ -190,7 +190,7 @@ public sealed class SyncClient : IDisposable
 
     /// <summary>POST /sync/paste — push one PasteData (plaintext or session-encrypted). 200 and 422
     /// both count as delivered; any other status throws ClientException.</summary>
-    public async Task SendPaste(PeerAddress address, string target, PasteData pasteData, SessionCipher? cipher)
+    public async Task SendPaste(PeerAddress address, string target, PasteData pasteData, SessionCipher? cipher = null)
     {
         byte[] body = PasteWireCodec.Encode(pasteData);
         var headers = new Dictionary<string, string> { ["targetAppInstanceId"] = target };

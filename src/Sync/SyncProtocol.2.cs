@@ -29,6 +29,15 @@ public static class SyncProtocol
 }
 
 /// <summary>
+/// Sync result codes that /sync/telnet and /sync/heartbeat answer as decimal text.
+/// </summary>
+public static class SyncState
+{
+    /// <summary>The responder trusts the caller (SUCCESS_CONFIRM).</summary>
+    public const int Trusted = 3;
+}
+
+/// <summary>
 /// Known wire error codes.
 /// </summary>
 public static class WireErrorCode

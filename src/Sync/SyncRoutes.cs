@@ -380,7 +380,7 @@ public static class SyncRoutes
 
             // 对齐 Swift LOADING 机制：files/images 类型先标 LOADING 存库，后续推送拉取完成
             // 后才标 LOADED 并通知用户（UI 层通过事件。Swift 等价：applicationEventManager.postPasteboardItem）。
-            var isFilePushOrImages = item.Type == PasteType.Files || item.Type == PasteType.Images;
+            var isFilePushOrImages = item.Type == PasteType.File || item.Type == PasteType.Image;
             if (isFilePushOrImages) item.State = PasteState.Loading;
             var outcome = context.PasteStore.Save(item);
             var id = outcome.Id;
