@@ -18,7 +18,7 @@ public sealed class HistoryTests : IDisposable
 
     public void Dispose() => _database.Dispose();
 
-    internal static PasteData Text(string text, long? createTime = null) =>
+    private static PasteData Text(string text, long? createTime = null) =>
         PasteData.From([PasteItem.MakeText(text)], "device-a")! with { CreateTime = createTime ?? PasteData.NowMillis() };
 
     private static List<string> Texts(IEnumerable<PasteData> list) => [.. list.Select(d => d.AppearItem!.Text!)];

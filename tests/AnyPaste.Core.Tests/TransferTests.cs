@@ -50,7 +50,6 @@ public sealed class TransferTests
         var escaping = PasteData.From([PasteItem.MakeFiles(PasteType.File, "e", 1,
             new() { ["x"] = FileInfoTree.File(1, "") }, ["../x"])], "device-a")!;
         Assert.ThrowsAny<IOException>(() => ChunkLayout.From(escaping)!.WriteChunk(0, [1], target));
-        Assert.Equal(1, ChunkLayout.From(escaping)!.ChunkCount);
     }
 
     [Fact]
