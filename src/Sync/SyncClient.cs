@@ -219,7 +219,7 @@ public sealed class SyncClient : IDisposable
             new() { ["targetAppInstanceId"] = target, ["X-Sync-Mode"] = "push" },
             PasteWireCodec.Encode(pasteData));
         if (status is not (200 or 422)) throw new ClientException(status, BodyText(bytes));
-        if (status != 200) return; // peer rejected the paste — nothing to push
+        if (status != 200 || bytes.Length == 0) return; // peer rejected the paste (422, or its policy's empty 200) — nothing to push
 
         var prepare = Wire.Parse<WirePushPrepareResponse>(bytes)
             ?? throw new JsonException("malformed PushPrepareResponse");

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using AnyPaste.Core.Database;
 using AnyPaste.Core.Sync;
 using Makaretu.Dns;
@@ -69,6 +70,21 @@ public sealed class SyncTests : IClassFixture<ServiceFixture>
         var hash = ContentHasher.Hash(bytes);
         var item = PasteItem.MakeFiles(type, hash, size, new() { ["big.bin"] = FileInfoTree.File(size, hash) }, [relativePath]);
         return (PasteData.From([item], appInstanceId)!, bytes, relativePath);
+    }
+
+    private async Task<List<string>> PushCollectingErrors(PasteData data)
+    {
+        var errors = new List<string>();
+        _service.ErrorRaised += errors.Add;
+        try
+        {
+            await _service.Push(data);
+        }
+        finally
+        {
+            _service.ErrorRaised -= errors.Add;
+        }
+        return errors;
     }
 
     private static List<string?> Texts(PasteStore store) =>
@@ -236,17 +252,7 @@ public sealed class SyncTests : IClassFixture<ServiceFixture>
         await Until(() => _service.StateOf(peer.Id) == ConnectionState.Disconnected);
         var data = TextClip("queued while away", _service.AppInstanceId);
         _store.Save(data);
-        var errors = new List<string>();
-        _service.ErrorRaised += errors.Add;
-        try
-        {
-            await _service.Push(data);
-        }
-        finally
-        {
-            _service.ErrorRaised -= errors.Add;
-        }
-        Assert.Contains(errors, e => e.Contains("pending"));
+        Assert.Contains(await PushCollectingErrors(data), e => e.Contains("pending"));
         Assert.Empty(peer.Store.FetchList(new PasteFilter()));
 
         peer.Listen(port);
@@ -283,6 +289,18 @@ public sealed class SyncTests : IClassFixture<ServiceFixture>
         Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(peer.FilesDir, relativePath)));
         Assert.Equal(PasteState.Loaded, Assert.Single(peer.Store.FetchList(new PasteFilter())).State);
         Assert.Equal(PasteState.Loaded, peer.Event<ServerEvent.PasteReceived>()!.Data.State);
+    }
+
+    [Fact]
+    public async Task FileClipThatThePeersPolicyRefusesIsNotQueued()
+    {
+        using var peer = await PairedPeer();
+        var (data, _, _) = FileClip(AppPaths.FilesDir, PasteType.File, 1000, _service.AppInstanceId);
+        _store.Save(data);
+
+        Assert.Empty(await PushCollectingErrors(data));
+        Assert.Null((SettingsStore.Load()["pendingPush"] as JsonObject)?[peer.Id]);
+        Assert.Empty(peer.Store.FetchList(new PasteFilter()));
     }
 
     [Fact]
