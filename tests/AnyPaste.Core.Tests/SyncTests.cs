@@ -72,13 +72,13 @@ public sealed class SyncTests : IClassFixture<ServiceFixture>
         return (PasteData.From([item], appInstanceId)!, bytes, relativePath);
     }
 
-    private async Task<List<string>> PushCollectingErrors(PasteData data)
+    private async Task<List<string>> ErrorsRaisedBy(Func<Task> action)
     {
         var errors = new List<string>();
         _service.ErrorRaised += errors.Add;
         try
         {
-            await _service.Push(data);
+            await action();
         }
         finally
         {
@@ -156,18 +156,9 @@ public sealed class SyncTests : IClassFixture<ServiceFixture>
     {
         using var gone = new Peer();
         gone.Server.Dispose();
-        var errors = new List<string>();
-        _service.ErrorRaised += errors.Add;
-        try
-        {
-            await _service.PairManually("127.0.0.1", gone.Port);
-        }
-        finally
-        {
-            _service.ErrorRaised -= errors.Add;
-        }
 
-        Assert.Contains(errors, e => e.Contains($"127.0.0.1:{gone.Port}"));
+        Assert.Contains(await ErrorsRaisedBy(() => _service.PairManually("127.0.0.1", gone.Port)),
+            e => e.Contains($"127.0.0.1:{gone.Port}"));
         Assert.Null(_service.PendingPairing);
     }
 
@@ -252,7 +243,7 @@ public sealed class SyncTests : IClassFixture<ServiceFixture>
         await Until(() => _service.StateOf(peer.Id) == ConnectionState.Disconnected);
         var data = TextClip("queued while away", _service.AppInstanceId);
         _store.Save(data);
-        Assert.Contains(await PushCollectingErrors(data), e => e.Contains("pending"));
+        Assert.Contains(await ErrorsRaisedBy(() => _service.Push(data)), e => e.Contains("pending"));
         Assert.Empty(peer.Store.FetchList(new PasteFilter()));
 
         peer.Listen(port);
@@ -298,7 +289,7 @@ public sealed class SyncTests : IClassFixture<ServiceFixture>
         var (data, _, _) = FileClip(AppPaths.FilesDir, PasteType.File, 1000, _service.AppInstanceId);
         _store.Save(data);
 
-        Assert.Empty(await PushCollectingErrors(data));
+        Assert.Empty(await ErrorsRaisedBy(() => _service.Push(data)));
         Assert.Null((SettingsStore.Load()["pendingPush"] as JsonObject)?[peer.Id]);
         Assert.Empty(peer.Store.FetchList(new PasteFilter()));
     }
