@@ -16,10 +16,11 @@ public static class AppPaths
     get
     {
       var r = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "AnyPaste");
-      // CreateDirectory does nothing when the folder already exists, so every read of Root can
-      // call it without checking first.
+      // Create makes a missing data folder rather than giving an empty path, which would put the
+      // root under the current directory. CreateDirectory does nothing when the folder already
+      // exists, so every read of Root can call it without checking first.
       Directory.CreateDirectory(r);
       return r;
     }
@@ -86,7 +87,7 @@ public static class SettingsStore
   ///
   /// Parameters: mutate Callback invoked inside the write lock with the current in-memory JsonObject to be modified.
   ///
-  /// Threads: Safe to call from any thread; the lock serializes with other reads and writes. IO/JSON errors while reading are swallowed, so an unreadable file is treated like an empty document.</summary>
+  /// Threads: Safe to call from any thread; the lock serializes with other reads and writes. A file that is not valid JSON is treated like an empty document; an IO error while reading is thrown and the file is left as it is.</summary>
   public static void Update(Action<JsonObject> mutate)
   {
     // The read, the mutation and the write all happen under one lock, so two concurrent updates
@@ -100,10 +101,10 @@ public static class SettingsStore
           ? JsonNode.Parse(File.ReadAllText(AppPaths.SettingsPath)) as JsonObject ?? []
           : [];
       }
-      catch (Exception ex) when (ex is IOException or JsonException)
+      catch (JsonException)
       {
-        // If the old file could not be read, the write below replaces it with only what mutate
-        // adds, and any previous content is lost.
+        // A file that is not valid JSON is replaced with only what mutate adds. A file that could
+        // not be read at all throws its IOException here, and nothing is written.
         root = [];
       }
 
@@ -131,18 +132,23 @@ public static class DeviceIdentity
   {
     get
     {
-      if (_cached != null) return _cached;
-      // An empty stored string counts as missing, so a new ID is generated and written over it.
-      if (SettingsStore.Load()[Key]?.GetValue<string>() is { Length: > 0 } id)
-        return _cached = id;
-      // The ID is a standard 36-character GUID with hyphens, in upper case.
-      var fresh = Guid.NewGuid().ToString().ToUpperInvariant();
-      // Only the ID key is set, so the other settings in the document are kept.
-      SettingsStore.Update(o => o[Key] = fresh);
-      return _cached = fresh;
+      // One caller at a time, so two first reads can't each generate and cache their own ID.
+      lock (Gate)
+      {
+        if (_cached != null) return _cached;
+        // An empty stored string counts as missing, so a new ID is generated and written over it.
+        if (SettingsStore.Load()[Key]?.GetValue<string>() is { Length: > 0 } id)
+          return _cached = id;
+        // The ID is a standard 36-character GUID with hyphens, in upper case.
+        var fresh = Guid.NewGuid().ToString().ToUpperInvariant();
+        // Only the ID key is set, so the other settings in the document are kept.
+        SettingsStore.Update(o => o[Key] = fresh);
+        return _cached = fresh;
+      }
     }
   }
 
   const string Key = "appInstanceId";
+  static readonly object Gate = new();
   static string? _cached;
 }

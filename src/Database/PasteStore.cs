@@ -216,10 +216,12 @@ public sealed class PasteStore
         var args = new List<(string, object?)>();
         if (filter.SearchText.Length > 0)
         {
-            sql += " AND pasteSearchContent LIKE $search";
+            sql += " AND pasteSearchContent LIKE $search ESCAPE '\\'";
             // Only the search text is lowercased, so matching relies on pasteSearchContent being
-            // stored lowercase; SQLite LIKE also folds ASCII case on its own.
-            args.Add(("$search", "%" + filter.SearchText.ToLowerInvariant() + "%"));
+            // stored lowercase; SQLite LIKE also folds ASCII case on its own. Its % and _ are
+            // escaped, so they match only themselves.
+            var search = filter.SearchText.ToLowerInvariant().Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
+            args.Add(("$search", "%" + search + "%"));
         }
         if (filter.Types.Count > 0)
             sql += " AND pasteType IN (" + string.Join(",", filter.Types.Select(t => (int)t)) + ")";

@@ -49,8 +49,8 @@ public sealed class PushSessions
         {
             if (!_sessions.TryGetValue(pasteId, out var s) || s.Token != token)
                 return null;
-            s.Received.Add(chunkIndex);
-            // Completion counts distinct indexes and does not check their range; a duplicate chunk
+            if (chunkIndex >= 0 && chunkIndex < s.Layout.ChunkCount) s.Received.Add(chunkIndex);
+            // Completion counts distinct indexes within the layout's range; a duplicate chunk
             // never completes the set twice.
             bool complete = s.Received.Count == s.Layout.ChunkCount;
             // Removing on completion means a later chunk or MissingChunks call for this id returns

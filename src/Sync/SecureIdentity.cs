@@ -51,7 +51,8 @@ public sealed class SecureIdentity : IDisposable
                 return new SecureIdentity(sign, crypt);
             }
         }
-        catch (Exception e) when (e is CryptographicException or FormatException or System.IO.IOException)
+        catch (Exception e) when (e is CryptographicException or FormatException or System.IO.IOException
+                                   or System.Text.Json.JsonException or InvalidOperationException)
         {
             // Corrupt identity file: fall through and mint a fresh one.
         }

@@ -18,7 +18,8 @@ public sealed class SyncClient : IDisposable
     public SyncClient(string myAppInstanceId)
     {
         _myAppInstanceId = myAppInstanceId;
-        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        // Each request sets its own time limit in Send, so the client itself has none.
+        _http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         _http.DefaultRequestHeaders.TryAddWithoutValidation("Accept-Encoding", "identity");
         _http.DefaultRequestHeaders.TryAddWithoutValidation("appInstanceId", myAppInstanceId);
     }
@@ -37,8 +38,8 @@ public sealed class SyncClient : IDisposable
             request.Content = new ByteArrayContent(body);
             request.Content.Headers.TryAddWithoutValidation("Content-Type", "application/json");
         }
-        using var cts = timeout.HasValue ? new CancellationTokenSource(timeout.Value) : null;
-        var response = await _http.SendAsync(request, cts?.Token ?? CancellationToken.None);
+        using var cts = new CancellationTokenSource(timeout ?? TimeSpan.FromSeconds(5));
+        var response = await _http.SendAsync(request, cts.Token);
         byte[] bytes = await response.Content.ReadAsByteArrayAsync();
         return ((int)response.StatusCode, bytes, response.Headers);
     }
@@ -236,9 +237,9 @@ public sealed class SyncClient : IDisposable
                 ["X-Session-Token"] = prepare.SessionToken,
             },
             Encoding.UTF8.GetBytes("{}"));
-        // missingChunks in a 200 completion response: resend the stragglers once
-        if (doneStatus == 200 &&
-            JsonNode.Parse(doneBytes) is JsonObject resend &&
+        if (doneStatus != 200) throw new ClientException(doneStatus, BodyText(doneBytes));
+        // missingChunks in the completion response: resend the stragglers once
+        if (JsonNode.Parse(doneBytes) is JsonObject resend &&
             resend["missingChunks"] is JsonArray missing)
         {
             foreach (var node in missing)

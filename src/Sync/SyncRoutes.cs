@@ -46,6 +46,7 @@ public static class SyncRoutes
             }
             catch (CryptographicException)
             {
+                response = SyncHttpServer.Response.Fail(0, "encrypt fail", 500);
             }
         }
 

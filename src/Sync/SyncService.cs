@@ -614,7 +614,8 @@ public sealed class SyncService : IDisposable
         var all = LoadPendingPush();
         if (!all.TryGetValue(peerId, out var remaining) || remaining.Count == 0) return;
         // Iterating a copy allows removal from remaining inside the loop.
-        foreach (var id in remaining.ToList())
+        var flushed = remaining.ToList();
+        foreach (var id in flushed)
         {
             var data = _pasteStore.Fetch(id);
             if (data is null) { remaining.Remove(id); continue; } // deleted locally → drop
@@ -623,7 +624,9 @@ public sealed class SyncService : IDisposable
             if (!await Deliver(data, device)) break;              // still unreachable → stop
             remaining.Remove(id);
         }
-        all[peerId] = remaining;
+        // Read again, so ids that failed pushes queued while the deliveries were awaited stay.
+        all = LoadPendingPush();
+        all[peerId] = [.. remaining, .. all.GetValueOrDefault(peerId, []).Except(flushed)];
         StorePendingPush(all);
     }
 

@@ -20,6 +20,8 @@ public sealed class Peer : IDisposable
     public List<ServerEvent> Events { get; } = [];
     public SyncHttpServer Server { get; private set; }
     public ushort Port => Server.Port;
+    /// <summary>Answers a request in SyncRoutes' place when it returns a response; may also delay it.</summary>
+    public Func<SyncHttpServer.Request, SyncHttpServer.Response?> Intercept { get; set; } = _ => null;
 
     public Peer(CapturePolicy? policy = null)
     {
@@ -39,7 +41,7 @@ public sealed class Peer : IDisposable
 
     public SyncHttpServer Listen(ushort port)
     {
-        var server = new SyncHttpServer(port, request => SyncRoutes.Handle(request, Context));
+        var server = new SyncHttpServer(port, request => Intercept(request) ?? SyncRoutes.Handle(request, Context));
         server.Start();
         return Server = server;
     }

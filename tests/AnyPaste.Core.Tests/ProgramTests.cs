@@ -17,11 +17,13 @@ public sealed class ProgramTests
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
+        // A per-user data folder that doesn't exist yet is made.
+        var config = Path.Combine(Directory.CreateTempSubdirectory().FullName, "config");
         var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "AnyPaste.dll"), port.ToString()])
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
-            Environment = { ["XDG_CONFIG_HOME"] = Directory.CreateTempSubdirectory().FullName },
+            Environment = { ["XDG_CONFIG_HOME"] = config },
         };
         using var program = Process.Start(start)!;
         var output = program.StandardOutput.ReadToEndAsync();
@@ -37,5 +39,6 @@ public sealed class ProgramTests
         Assert.Equal(port, Assert.Single(peer.Peers.PairedDevices()).Port);
         var clip = Assert.Single(peer.Store.FetchList(new PasteFilter()));
         Assert.Equal(("a line from the program", request.PeerId), (clip.AppearItem!.Text, clip.AppInstanceId));
+        Assert.True(File.Exists(Path.Combine(config, "AnyPaste", "settings.json")));
     }
 }

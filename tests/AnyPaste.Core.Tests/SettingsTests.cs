@@ -1,8 +1,10 @@
 using System.Text.Json.Nodes;
+using AnyPaste.Core.Sync;
 using Xunit;
 
 namespace AnyPaste.Core.Tests;
 
+[Collection("Settings file")]
 public sealed class SettingsTests
 {
     [Fact]
@@ -58,5 +60,23 @@ public sealed class SettingsTests
         Assert.Equal(id, SettingsStore.Load()["appInstanceId"]!.GetValue<string>());
         Assert.True(Guid.TryParse(id, out _));
         Assert.Equal(id.ToUpperInvariant(), id);
+
+        // An update that can't read the file leaves it as it is.
+        using (new FileStream(AppPaths.SettingsPath, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => SettingsStore.Update(o => o["unsaved"] = 1));
+        Assert.Equal(id, SettingsStore.Load()["appInstanceId"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public void IdentityIsKeptAcrossLoadsAndMintedAfreshOverAnUnreadableFile()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "identity.json");
+        foreach (var content in new[] { "{", """{"sign":1,"crypt":2}""" })
+        {
+            File.WriteAllText(path, content);
+            using var minted = SecureIdentity.LoadOrCreate(path);
+            using var loaded = SecureIdentity.LoadOrCreate(path);
+            Assert.Equal(minted.SignPublicKeyDer, loaded.SignPublicKeyDer);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json.Nodes;
 using AnyPaste.Core.Database;
 using AnyPaste.Core.Sync;
@@ -27,6 +28,7 @@ public sealed class ServiceFixture : IDisposable
     }
 }
 
+[Collection("Settings file")]
 public sealed class SyncTests : IClassFixture<ServiceFixture>
 {
     private readonly SyncService _service;
@@ -86,6 +88,9 @@ public sealed class SyncTests : IClassFixture<ServiceFixture>
         }
         return errors;
     }
+
+    private static List<long> PendingPush(string peerId) =>
+        [.. ((SettingsStore.Load()["pendingPush"] as JsonObject)?[peerId] as JsonArray ?? []).Select(n => n!.GetValue<long>())];
 
     private static List<string?> Texts(PasteStore store) =>
         [.. store.FetchList(new PasteFilter()).Select(d => d.AppearItem?.Text)];
@@ -246,9 +251,23 @@ public sealed class SyncTests : IClassFixture<ServiceFixture>
         Assert.Contains(await ErrorsRaisedBy(() => _service.Push(data)), e => e.Contains("pending"));
         Assert.Empty(peer.Store.FetchList(new PasteFilter()));
 
+        // The reconnect flush is held on that delivery while a push that the peer refuses is queued.
+        var flushing = new TaskCompletionSource();
+        peer.Intercept = request =>
+        {
+            var body = Encoding.UTF8.GetString(request.Body);
+            if (body.Contains("refused during the flush")) return SyncHttpServer.Response.Fail(0, "busy", 500);
+            if (body.Contains("queued while away")) { flushing.TrySetResult(); Thread.Sleep(2000); }
+            return null;
+        };
         peer.Listen(port);
+        await flushing.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        var refused = TextClip("refused during the flush", _service.AppInstanceId);
+        _store.Save(refused);
+        await _service.Push(refused);
 
-        await Until(() => Texts(peer.Store).Contains("queued while away"));
+        await Until(() => Texts(peer.Store).Contains("queued while away") && !PendingPush(peer.Id).Contains(data.Id!.Value));
+        Assert.Equal([refused.Id!.Value], PendingPush(peer.Id));
     }
 
     [Fact]
@@ -274,12 +293,24 @@ public sealed class SyncTests : IClassFixture<ServiceFixture>
         using var peer = await PairedPeer(new Peer(new CapturePolicy { AllowFiles = true }));
         var (data, bytes, relativePath) = FileClip(AppPaths.FilesDir, PasteType.File, 2_500_000, _service.AppInstanceId);
         _store.Save(data);
+        // A chunk may take longer than the 5 s that other requests get.
+        peer.Intercept = request =>
+        {
+            if (request.Path == "/sync/file/push" && request.Header("X-Chunk-Index") == "1") Thread.Sleep(6000);
+            return null;
+        };
 
         await _service.Push(data);
 
         Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(peer.FilesDir, relativePath)));
         Assert.Equal(PasteState.Loaded, Assert.Single(peer.Store.FetchList(new PasteFilter())).State);
         Assert.Equal(PasteState.Loaded, peer.Event<ServerEvent.PasteReceived>()!.Data.State);
+
+        // A completion that the peer answers with an error leaves the clip pending.
+        peer.Intercept = request => request.Path == "/sync/paste/push/complete" ? SyncHttpServer.Response.Fail(0, "busy", 500) : null;
+        var (failed, _, _) = FileClip(AppPaths.FilesDir, PasteType.File, 1000, _service.AppInstanceId);
+        _store.Save(failed);
+        Assert.Contains(await ErrorsRaisedBy(() => _service.Push(failed)), e => e.Contains("pending"));
     }
 
     [Fact]
@@ -290,7 +321,7 @@ public sealed class SyncTests : IClassFixture<ServiceFixture>
         _store.Save(data);
 
         Assert.Empty(await ErrorsRaisedBy(() => _service.Push(data)));
-        Assert.Null((SettingsStore.Load()["pendingPush"] as JsonObject)?[peer.Id]);
+        Assert.Empty(PendingPush(peer.Id));
         Assert.Empty(peer.Store.FetchList(new PasteFilter()));
     }
 

@@ -87,5 +87,14 @@ public sealed class TransferTests
         peer.Peers.SaveTrust(new PeerKeyRecord(stranger.Id, stranger.Identity.SignPublicKeyDer, stranger.Identity.CryptPublicKeyDer), null);
         Assert.Equal(SyncState.Trusted, await stranger.Client.Heartbeat(address, peer.Id));
         Assert.Equal(WireErrorCode.NotMatchAppInstanceId, (await Refused(() => stranger.Client.Heartbeat(address, "someone-else"))).ErrorCode);
+
+        // A secure reply that can't be encrypted for the peer is not sent in plain.
+        peer.Peers.SaveTrust(new PeerKeyRecord(stranger.Id, stranger.Identity.SignPublicKeyDer, [1, 2, 3]), null);
+        using var http = new HttpClient();
+        using var secure = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{peer.Port}/pull/pasteBatch");
+        secure.Headers.Add("appInstanceId", stranger.Id);
+        secure.Headers.Add("targetAppInstanceId", peer.Id);
+        secure.Headers.Add("secure", "1");
+        Assert.Equal(500, (int)(await http.SendAsync(secure)).StatusCode);
     }
 }
