@@ -224,7 +224,7 @@ public sealed class SyncClient : IDisposable
 
         var prepare = Wire.Parse<WirePushPrepareResponse>(bytes)
             ?? throw new JsonException("malformed PushPrepareResponse");
-        if (prepare.ChunkSize != 1048576L || prepare.ChunkCount != layout.ChunkCount)
+        if (prepare.ChunkSize != ChunkLayout.ChunkSize || prepare.ChunkCount != layout.ChunkCount)
             throw new ClientException(0, $"chunk layout mismatch (peer: {prepare.ChunkCount}x{prepare.ChunkSize})");
 
         for (int chunkIndex = 0; chunkIndex < layout.ChunkCount; chunkIndex++)

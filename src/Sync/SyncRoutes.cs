@@ -96,7 +96,7 @@ public static class SyncRoutes
             }
         }
 
-        var response = SyncHttpServer.Response.Text(3.ToString());
+        var response = SyncHttpServer.Response.Text(SyncState.Trusted.ToString());
         response.Headers["appInstanceId"] = context.AppInstanceId;
         return response;
     }
@@ -131,29 +131,29 @@ public static class SyncRoutes
     private static SyncHttpServer.Response Heartbeat(SyncHttpServer.Request request, ServerContext context)
     {
         if (request.Header("appInstanceId") is not { } peer)
-            return SyncHttpServer.Response.Fail(1000, "missing appInstanceId");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotFoundAppInstanceId, "missing appInstanceId");
         if (request.Header("targetAppInstanceId") != context.AppInstanceId)
-            return SyncHttpServer.Response.Fail(1011, "target mismatch");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotMatchAppInstanceId, "target mismatch");
         if (!context.PeerStore.IsTrusted(peer))
-            return SyncHttpServer.Response.Fail(2008, "not paired");
+            return SyncHttpServer.Response.Fail(WireErrorCode.DecryptFail, "not paired");
 
         context.Events(new ServerEvent.PeerAlive(peer));
-        return SyncHttpServer.Response.Text(3.ToString());
+        return SyncHttpServer.Response.Text(SyncState.Trusted.ToString());
     }
 
     private static SyncHttpServer.Response HeartbeatSyncInfo(SyncHttpServer.Request request, ServerContext context)
     {
         if (request.Header("appInstanceId") is not { } peer)
-            return SyncHttpServer.Response.Fail(1000, "missing appInstanceId");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotFoundAppInstanceId, "missing appInstanceId");
         if (request.Header("targetAppInstanceId") != context.AppInstanceId)
-            return SyncHttpServer.Response.Fail(1011, "target mismatch");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotMatchAppInstanceId, "target mismatch");
         if (context.PeerStore.TrustedKey(peer) is not { } key)
-            return SyncHttpServer.Response.Fail(2008, "not paired");
+            return SyncHttpServer.Response.Fail(WireErrorCode.DecryptFail, "not paired");
 
         if (request.Header("secure") != "1")
         {
             // 明文模式：不解密，不刷新 syncInfo。
-            return SyncHttpServer.Response.Text(3.ToString());
+            return SyncHttpServer.Response.Text(SyncState.Trusted.ToString());
         }
 
         try
@@ -166,11 +166,11 @@ public static class SyncRoutes
             info.AppInfo.AppInstanceId = peer; // 对端 envelope 里的 id 可能与公钥实际所属不符，强制为已配对对端的 id
             context.Events(new ServerEvent.DeviceUpdated(info));
             context.Events(new ServerEvent.PeerAlive(peer));
-            return SyncHttpServer.Response.Text(3.ToString());
+            return SyncHttpServer.Response.Text(SyncState.Trusted.ToString());
         }
         catch (Exception ex) when (ex is CryptographicException or JsonException)
         {
-            return SyncHttpServer.Response.Fail(2008, "decrypt fail");
+            return SyncHttpServer.Response.Fail(WireErrorCode.DecryptFail, "decrypt fail");
         }
     }
 
@@ -181,7 +181,7 @@ public static class SyncRoutes
     private static SyncHttpServer.Response Exchange(SyncHttpServer.Request request, ServerContext context)
     {
         if (request.Header("appInstanceId") is not { } peer)
-            return SyncHttpServer.Response.Fail(1000, "missing appInstanceId");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotFoundAppInstanceId, "missing appInstanceId");
 
         WireKeyExchangeMessage message;
         byte[] signPub, cryptPub, sig;
@@ -195,11 +195,11 @@ public static class SyncRoutes
         }
         catch (Exception ex) when (ex is JsonException or FormatException)
         {
-            return SyncHttpServer.Response.Fail(2001, "malformed exchange");
+            return SyncHttpServer.Response.Fail(WireErrorCode.ExchangeFail, "malformed exchange");
         }
 
         if (!SecureIdentity.VerifyKeyExchange(signPub, cryptPub, message.Timestamp, sig))
-            return SyncHttpServer.Response.Fail(2000, "signature invalid");
+            return SyncHttpServer.Response.Fail(WireErrorCode.SignInvalid, "signature invalid");
 
         var sas = SecureIdentity.ComputeSas(context.Identity.CryptPublicKeyDer, cryptPub);
         context.ResponderState.Put(peer, new ResponderState.PendingExchange(
@@ -222,11 +222,11 @@ public static class SyncRoutes
     private static SyncHttpServer.Response Confirm(SyncHttpServer.Request request, ServerContext context)
     {
         if (request.Header("appInstanceId") is not { } peer)
-            return SyncHttpServer.Response.Fail(1000, "missing appInstanceId");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotFoundAppInstanceId, "missing appInstanceId");
 
         var pending = context.ResponderState.Get(peer);
         if (pending is null)
-            return SyncHttpServer.Response.Fail(2002, "no pending exchange");
+            return SyncHttpServer.Response.Fail(WireErrorCode.ExchangeTimeout, "no pending exchange");
 
         WireTrustConfirmMessage? message;
         try { message = Wire.Parse<WireTrustConfirmMessage>(request.Body); }
@@ -235,7 +235,7 @@ public static class SyncRoutes
             !SecureIdentity.VerifyTrustConfirm(pending.SignPublicKey, message.Timestamp,
                 Convert.FromBase64String(message.Signature)))
         {
-            return SyncHttpServer.Response.Fail(2000, "signature invalid");
+            return SyncHttpServer.Response.Fail(WireErrorCode.SignInvalid, "signature invalid");
         }
 
         WireSyncInfo? info = null;
@@ -268,7 +268,7 @@ public static class SyncRoutes
     private static SyncHttpServer.Response Cancel(SyncHttpServer.Request request, ServerContext context)
     {
         if (request.Header("appInstanceId") is not { } peer)
-            return SyncHttpServer.Response.Fail(1000, "missing appInstanceId");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotFoundAppInstanceId, "missing appInstanceId");
 
         if (request.Header("crosspaste-exchange-timestamp") is { } rawTs &&
             long.TryParse(rawTs, out var ts) &&
@@ -289,7 +289,7 @@ public static class SyncRoutes
     private static SyncHttpServer.Response TrustV1(SyncHttpServer.Request request, ServerContext context)
     {
         if (request.Header("appInstanceId") is not { } peer)
-            return SyncHttpServer.Response.Fail(1000, "missing appInstanceId");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotFoundAppInstanceId, "missing appInstanceId");
 
         byte[] signPub, cryptPub, sig;
         int token;
@@ -304,7 +304,7 @@ public static class SyncRoutes
                 PasteItem.GetLong(req["timestamp"]) is not { } ts ||
                 PasteItem.GetString(payload["signature"]) is not { } sg)
             {
-                return SyncHttpServer.Response.Fail(2005, "malformed trust request");
+                return SyncHttpServer.Response.Fail(WireErrorCode.TrustFail, "malformed trust request");
             }
 
             signPub = Convert.FromBase64String(sp);
@@ -315,14 +315,14 @@ public static class SyncRoutes
         }
         catch (Exception ex) when (ex is JsonException or FormatException)
         {
-            return SyncHttpServer.Response.Fail(2005, "malformed trust request");
+            return SyncHttpServer.Response.Fail(WireErrorCode.TrustFail, "malformed trust request");
         }
 
         if (!SecureIdentity.VerifyTokenTrust(signPub, cryptPub, token, timestamp, sig))
-            return SyncHttpServer.Response.Fail(2000, "signature invalid");
+            return SyncHttpServer.Response.Fail(WireErrorCode.SignInvalid, "signature invalid");
 
         if (!context.ResponderState.SameToken(token))
-            return SyncHttpServer.Response.Fail(1001, "token invalid");
+            return SyncHttpServer.Response.Fail(WireErrorCode.TokenInvalid, "token invalid");
 
         context.PeerStore.SaveTrust(new PeerKeyRecord(peer, signPub, cryptPub), null);
         context.Events(new ServerEvent.TrustEstablished(peer));
@@ -350,10 +350,10 @@ public static class SyncRoutes
     private static SyncHttpServer.Response ReceivePaste(SyncHttpServer.Request request, ServerContext context)
     {
         if (request.Header("appInstanceId") is not { } peer)
-            return SyncHttpServer.Response.Fail(1000, "missing appInstanceId");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotFoundAppInstanceId, "missing appInstanceId");
 
         if (context.PeerStore.TrustedKey(peer) is not { } key)
-            return SyncHttpServer.Response.Fail(1000, "unknown peer");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotFoundAppInstanceId, "unknown peer");
 
         context.Events(new ServerEvent.PeerAlive(peer));
 
@@ -367,7 +367,7 @@ public static class SyncRoutes
             }
             catch (CryptographicException)
             {
-                return SyncHttpServer.Response.Fail(2008, "decrypt fail");
+                return SyncHttpServer.Response.Fail(WireErrorCode.DecryptFail, "decrypt fail");
             }
         }
 
@@ -401,7 +401,7 @@ public static class SyncRoutes
                 {
                     PasteId = id,
                     ChunkCount = layout.ChunkCount,
-                    ChunkSize = 1048576L,
+                    ChunkSize = ChunkLayout.ChunkSize,
                     SessionToken = token,
                     NeedIcon = false
                 });
@@ -428,7 +428,7 @@ public static class SyncRoutes
     {
         if (request.Header("appInstanceId") is not { } peer
             || context.PeerStore.TrustedKey(peer) is not { } key)
-            return SyncHttpServer.Response.Fail(1000, "unknown peer");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotFoundAppInstanceId, "unknown peer");
 
         // 兼容 Swift 的 3 头契约
         if (request.Header("X-Paste-Id") is not { } sPasteId
@@ -452,7 +452,7 @@ public static class SyncRoutes
             }
             catch (CryptographicException)
             {
-                return SyncHttpServer.Response.Fail(2008, "decrypt fail");
+                return SyncHttpServer.Response.Fail(WireErrorCode.DecryptFail, "decrypt fail");
             }
         }
 
@@ -488,7 +488,7 @@ public static class SyncRoutes
     {
         if (request.Header("appInstanceId") is not { } peer
             || !context.PeerStore.IsTrusted(peer))
-            return SyncHttpServer.Response.Fail(1000, "unknown peer");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotFoundAppInstanceId, "unknown peer");
         if (request.Header("X-Paste-Id") is not { } sPasteId
             || !long.TryParse(sPasteId, out var pasteId)
             || request.Header("X-Session-Token") is not { } token)
@@ -512,10 +512,10 @@ public static class SyncRoutes
     {
         if (request.Header("appInstanceId") is not { } peer ||
             !context.PeerStore.IsTrusted(peer))
-            return SyncHttpServer.Response.Fail(1000, "unknown peer");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotFoundAppInstanceId, "unknown peer");
 
         if (request.Header("targetAppInstanceId") != context.AppInstanceId)
-            return SyncHttpServer.Response.Fail(1011, "target mismatch");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotMatchAppInstanceId, "target mismatch");
 
         long pasteId;
         int chunkIndex;
@@ -564,9 +564,9 @@ public static class SyncRoutes
     private static SyncHttpServer.Response PullPaste(SyncHttpServer.Request request, ServerContext context, int? limit)
     {
         if (request.Header("appInstanceId") is not { } peer || !context.PeerStore.IsTrusted(peer))
-            return SyncHttpServer.Response.Fail(1000, "unknown peer");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotFoundAppInstanceId, "unknown peer");
         if (request.Header("targetAppInstanceId") != context.AppInstanceId)
-            return SyncHttpServer.Response.Fail(1011, "target mismatch");
+            return SyncHttpServer.Response.Fail(WireErrorCode.NotMatchAppInstanceId, "target mismatch");
 
         context.Events(new ServerEvent.PeerAlive(peer));
 

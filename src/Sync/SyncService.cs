@@ -44,7 +44,7 @@ public sealed class SyncService : IDisposable
     private ServerContext? _context;
     private (WireSyncInfo Peer, WireKeyExchangeMessage Offer, long ExchangeTimestamp)? _initiatorExchange;
 
-    public SyncService(AppDatabase database, PasteStore pasteStore, ushort serverPort = 13133)
+    public SyncService(AppDatabase database, PasteStore pasteStore, ushort serverPort = SyncProtocol.DefaultPort)
     {
         Identity = SecureIdentity.LoadOrCreate();
         AppInstanceId = DeviceIdentity.AppInstanceId;
@@ -93,7 +93,7 @@ public sealed class SyncService : IDisposable
             AppVersion = AppVersion,
             AppRevision = "dev",
             UserName = Environment.UserName,
-            PairingVersion = 2
+            PairingVersion = SyncProtocol.PairingVersion
         },
         EndpointInfo = new WireEndpointInfo
         {
@@ -226,7 +226,7 @@ public sealed class SyncService : IDisposable
             _serviceDiscovery = discovery;
             AdvertiseSelf();
             discovery.ServiceInstanceDiscovered += (_, e) => OnServiceInstanceDiscovered(e);
-            discovery.QueryServiceInstances(new DomainName("_crosspasteService._tcp"));
+            discovery.QueryServiceInstances(new DomainName(SyncProtocol.ServiceType));
         }
         catch (Exception e) when (e is SocketException or InvalidOperationException)
         {
@@ -247,7 +247,7 @@ public sealed class SyncService : IDisposable
         // The old profile is withdrawn before the new one is announced, so that peers don't keep
         // resolving a stale address or port.
         if (_advertisedProfile is { } old) discovery.Unadvertise(old);
-        var profile = new ServiceProfile(instanceName, "_crosspasteService._tcp", ServerPort);
+        var profile = new ServiceProfile(instanceName, SyncProtocol.ServiceType, ServerPort);
         foreach (var (key, value) in TxtRecord.Encode(syncInfo)) profile.AddProperty(key, value);
         _advertisedProfile = profile;
         discovery.Advertise(profile);
@@ -413,7 +413,7 @@ public sealed class SyncService : IDisposable
             // seconds, while heartbeats run every 5.
             if (++tick % 6 == 0)
             {
-                try { _serviceDiscovery?.QueryServiceInstances(new DomainName("_crosspasteService._tcp")); }
+                try { _serviceDiscovery?.QueryServiceInstances(new DomainName(SyncProtocol.ServiceType)); }
                 catch (Exception ex) when (ex is SocketException or InvalidOperationException) { }
             }
             // Cancelling in Dispose wakes the delay, which ends the loop instead of waiting out
