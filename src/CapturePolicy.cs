@@ -174,7 +174,7 @@ public static class ContentHasher
   /// Returns: 32-character lowercase hex string token; empty string when data is empty.</summary>
   public static string Hash(byte[] data)
     => data.Length == 0 ? ""
-      : Murmur3X64128(data, Seed) is var (h1, h2) ? Colon(h1) + Colon(h2) : "";
+      : Murmur3X64128(data, Seed) is var (h1, h2) ? LittleEndianHex(h1) + LittleEndianHex(h2) : "";
 
   /// <summary>Compute a deterministic token from text by hashing its UTF-8 representation.</summary>
   public static string Hash(string s) => Hash(Encoding.UTF8.GetBytes(s));
@@ -195,7 +195,7 @@ public static class ContentHasher
   /// Parameters: value Unsigned 64-bit word to encode.
   ///
   /// Returns: String containing each byte of value as two lowercase hex characters, least-significant byte first.</summary>
-  static string Colon(ulong value) {
+  static string LittleEndianHex(ulong value) {
     // Each byte is written low byte first. For example, the value 0x0102 encodes as
     // "0201000000000000".
     var sb = new StringBuilder(16);

@@ -24,10 +24,10 @@ public abstract record SaveOutcome(long Id)
 public sealed class PasteStore
 {
     /// <summary>
-    /// Clips matching this are exempt from cleanup: a favorite, or any tag attached, keeps a clip
-    /// out of both the age and the size pass.
+    /// Clips matching this may be cleaned up: a favorite, or any tag attached, keeps a clip out of
+    /// both the age and the size pass.
     /// </summary>
-    private const string ExemptSql =
+    private const string CleanableSql =
         "favorite = 0 AND id NOT IN (SELECT pasteId FROM paste_tag)";
 
     public PasteStore(AppDatabase database) => Database = database;
@@ -501,7 +501,7 @@ public sealed class PasteStore
             // own connection.
             using (var db = Database.Open())
                 ids = QueryIds(db,
-                    $"SELECT id FROM paste_data WHERE {ExemptSql} AND createTime < $cutoff",
+                    $"SELECT id FROM paste_data WHERE {CleanableSql} AND createTime < $cutoff",
                     ("$cutoff", cutoff));
             foreach (var id in ids) { Delete(id); removed++; }
         }
@@ -513,7 +513,7 @@ public sealed class PasteStore
                 long? id;
                 using (var db = Database.Open())
                     id = AppDatabase.ExecuteScalar(db,
-                        $"SELECT id FROM paste_data WHERE {ExemptSql} ORDER BY createTime ASC LIMIT 1")
+                        $"SELECT id FROM paste_data WHERE {CleanableSql} ORDER BY createTime ASC LIMIT 1")
                         as long?;
                 // Stops when only exempt clips remain, even if still over the cap, so the loop
                 // always ends.

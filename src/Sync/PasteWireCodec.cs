@@ -117,11 +117,11 @@ public static class PasteWireCodec
         if (node["pasteCollection"] is JsonObject coll
             && coll["pasteItems"] is JsonArray arr)
         {
-            foreach (var kv in arr)
+            foreach (var entry in arr)
             {
                 // Non-object entries and items ItemFromWire rejects are skipped, so the collection
                 // may come out shorter than the sender's array, or empty.
-                if (kv is not JsonObject o) continue;
+                if (entry is not JsonObject o) continue;
                 var it = ItemFromWire(o);
                 if (it is not null) collection.Add(it);
             }
@@ -269,11 +269,11 @@ public static class PasteWireCodec
                     .OfType<string>()
                     .ToList() ?? [];
                 var treeMap = new Dictionary<string, FileInfoTree>();
-                foreach (var (key, kv) in map)
+                foreach (var (key, value) in map)
                 {
                     // Non-object map values are silently dropped; duplicate keys cannot occur
                     // since JsonObject keys are unique.
-                    if (kv is JsonObject o) treeMap[key] = FileInfoTree.FromJson(o);
+                    if (value is JsonObject o) treeMap[key] = FileInfoTree.FromJson(o);
                 }
                 return PasteItem.MakeFiles(type, hash, size, treeMap, rels, identifiers);
             }

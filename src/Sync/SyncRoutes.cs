@@ -381,15 +381,15 @@ public static class SyncRoutes
 
             // 对齐 Swift LOADING 机制：files/images 类型先标 LOADING 存库，后续推送拉取完成
             // 后才标 LOADED 并通知用户（UI 层通过事件。Swift 等价：applicationEventManager.postPasteboardItem）。
-            var isFilePushOrImages = item.Type == PasteType.File || item.Type == PasteType.Image;
-            if (isFilePushOrImages) item.State = PasteState.Loading;
+            var isFileOrImage = item.Type == PasteType.File || item.Type == PasteType.Image;
+            if (isFileOrImage) item.State = PasteState.Loading;
             var outcome = context.PasteStore.Save(item);
             var id = outcome.Id;
             var isInsert = outcome is AnyPaste.Core.Database.SaveOutcome.Inserted;
 
             // 推式文件同步：发送方在 X-Sync-Mode: push 时先发 item，接收方给 chunk 列表后
             // 发送方再连续 POST chunk + complete。此处在 item 写入后返回 PushPrepare。
-            if (isFilePushOrImages
+            if (isFileOrImage
                 && request.Header("X-Sync-Mode") == "push")
             {
                 var layout = ChunkLayout.From(item);
@@ -407,9 +407,9 @@ public static class SyncRoutes
                 });
             }
 
-            if (isInsert && isFilePushOrImages && decoded.RemoteId >= 0)
+            if (isInsert && isFileOrImage && decoded.RemoteId >= 0)
                 context.Events(new ServerEvent.FilePullNeeded(id, decoded.RemoteId, peer, item));
-            else if (isInsert && !isFilePushOrImages)
+            else if (isInsert && !isFileOrImage)
                 context.Events(new ServerEvent.PasteReceived(item));
             return SyncHttpServer.Response.Text(string.Empty);
         }
@@ -465,12 +465,12 @@ public static class SyncRoutes
             return SyncHttpServer.Response.Fail(0, "chunk write fail: " + ex.Message, status: 500);
         }
 
-        var completeFired = context.PushSessions.MarkReceived(pasteId, token, chunkIndex);
-        if (completeFired is { Complete: true })
+        var marked = context.PushSessions.MarkReceived(pasteId, token, chunkIndex);
+        if (marked is { Complete: true })
         {
             // 对齐 Swift FileSyncProcessManager.cachePullFile：接收端 complete 后把 item 标 LOADED。
             context.PasteStore.SetState(pasteId, PasteState.Loaded);
-            var item = completeFired.Value.Session.Data;
+            var item = marked.Value.Session.Data;
             item.Id = pasteId;
             item.State = PasteState.Loaded;
             context.Events(new ServerEvent.PasteReceived(item));

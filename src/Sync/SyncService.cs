@@ -170,8 +170,8 @@ public sealed class SyncService : IDisposable
             case ServerEvent.FilePullNeeded pull:
                 _ = PullFilesFor(pull.LocalId, pull.RemoteId, pull.PeerId, pull.Data, true);
                 break;
-            case ServerEvent.PasteReceived batchPaste:
-                PasteReceived?.Invoke(batchPaste.Data);
+            case ServerEvent.PasteReceived received:
+                PasteReceived?.Invoke(received.Data);
                 break;
             case ServerEvent.PeerAlive alive:
                 lock (_gate)
