@@ -2,7 +2,6 @@ namespace AnyPaste.Core;
 
 using System;
 using System.IO;
-using System.Buffers.Binary;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;

@@ -73,7 +73,7 @@ public sealed class PasteStore
                  $source, $size, $hash, $createTime, $searchContent, $state, $remote)
             """,
             ("$appInstanceId", data.AppInstanceId),
-            ("$favorite", data.Favorite == true ? 1 : 0),
+            ("$favorite", data.Favorite ? 1 : 0),
             ("$appearItem", data.AppearItem?.ToStoredJson()),
             ("$collection", CollectionJson(data.Collection)),
             ("$type", (int)data.Type),
@@ -83,7 +83,7 @@ public sealed class PasteStore
             ("$createTime", data.CreateTime),
             ("$searchContent", data.SearchContent),
             ("$state", (int)data.State),
-            ("$remote", data.Remote == true ? 1 : 0));
+            ("$remote", data.Remote ? 1 : 0));
         // last_insert_rowid is per connection, so it must run on the same open connection as the
         // INSERT above.
         long newId = (long)AppDatabase.ExecuteScalar(db, "SELECT last_insert_rowid();")!;
@@ -374,7 +374,7 @@ public sealed class PasteStore
     }
 
     private static List<TagRecord> QueryTags(
-        Microsoft.Data.Sqlite.SqliteConnection db, string sql,
+        SqliteConnection db, string sql,
         params (string, object?)[] args)
     {
         using var cmd = db.CreateCommand();
@@ -413,10 +413,8 @@ public sealed class PasteStore
                 ["hash"] = data.Hash,
                 ["createTime"] = data.CreateTime,
             };
-            var appear = data.AppearItem;
-            if (appear != null) obj["pasteAppearItem"] = appear.ToStoredJson();
-            var source = data.Source;
-            if (source != null) obj["source"] = source;
+            if (data.AppearItem is { } appear) obj["pasteAppearItem"] = appear.ToStoredJson();
+            if (data.Source is { } source) obj["source"] = source;
             array.Add(obj);
         }
         return System.Text.Encoding.UTF8.GetBytes(array.ToJsonString(
@@ -526,7 +524,7 @@ public sealed class PasteStore
     }
 
     private static List<long> QueryIds(
-        Microsoft.Data.Sqlite.SqliteConnection db, string sql,
+        SqliteConnection db, string sql,
         params (string, object?)[] args)
     {
         using var cmd = db.CreateCommand();

@@ -1,8 +1,5 @@
-using Microsoft.Data.Sqlite;
-
 namespace AnyPaste.Core.Sync;
 
-using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
@@ -100,13 +97,13 @@ public static class PasteWireCodec
         // Any top-level value other than a JSON object is rejected here, so an array or scalar
         // payload never reaches field lookup.
         var node = JsonNode.Parse(jsonData) as JsonObject
-            ?? throw new System.Text.Json.JsonException("PasteData is not a JSON object");
+            ?? throw new JsonException("PasteData is not a JSON object");
 
         // A missing pasteType reads as 0 and still has to pass the IsDefined check; an unknown
         // number throws instead of being cast into an undefined enum value.
         int typeRaw = PasteItem.GetInt(node["pasteType"]) ?? 0;
         if (!Enum.IsDefined(typeof(PasteType), typeRaw))
-            throw new System.Text.Json.JsonException($"Unknown pasteType {typeRaw}");
+            throw new JsonException($"Unknown pasteType {typeRaw}");
         var type = (PasteType)typeRaw;
 
         // An appear item that is not an object, or whose type tag is unknown, leaves AppearItem
@@ -263,7 +260,7 @@ public static class PasteWireCodec
                 // Unlike other missing fields, a file or image without its tree map throws,
                 // aborting the whole paste decode rather than dropping one item.
                 var map = obj["fileInfoTreeMap"] as JsonObject
-                    ?? throw new System.Text.Json.JsonException("fileInfoTreeMap missing");
+                    ?? throw new JsonException("fileInfoTreeMap missing");
                 var rels = (obj["relativePathList"] as JsonArray)?
                     .Select(n => PasteItem.GetString(n))
                     .OfType<string>()

@@ -1,7 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Text;
-using System.Text.Json.Nodes;
 using AnyPaste.Core.Database;
 using Microsoft.Data.Sqlite;
 

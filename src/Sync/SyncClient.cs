@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -11,13 +10,11 @@ namespace AnyPaste.Core.Sync;
 /// </summary>
 public sealed class SyncClient : IDisposable
 {
-    private readonly string _myAppInstanceId;
     private readonly HttpClient _http;
 
     /// <param name="myAppInstanceId">our identity; sent as the <c>appInstanceId</c> header</param>
     public SyncClient(string myAppInstanceId)
     {
-        _myAppInstanceId = myAppInstanceId;
         // Each request sets its own time limit in Send, so the client itself has none.
         _http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         _http.DefaultRequestHeaders.TryAddWithoutValidation("Accept-Encoding", "identity");
@@ -54,7 +51,7 @@ public sealed class SyncClient : IDisposable
     {
         var headers = new Dictionary<string, string>();
         if (mySyncInfo != null) headers["crosspaste-sync-info"] = Convert.ToBase64String(Wire.JsonBytes(mySyncInfo));
-        var (status, body, responseHeaders) = await Send(address, $"/sync/telnet", HttpMethod.Get, headers);
+        var (status, body, responseHeaders) = await Send(address, "/sync/telnet", HttpMethod.Get, headers);
         if (status != 200 || !int.TryParse(Encoding.UTF8.GetString(body), out int token))
             throw new ClientException(status, BodyText(body));
         string? appInstanceId = responseHeaders.TryGetValues("appInstanceId", out var values)
@@ -103,9 +100,9 @@ public sealed class SyncClient : IDisposable
             body: Wire.JsonBytes(message));
         if (status != 200) throw new ClientException(status, BodyText(body));
         var response = Wire.Parse<WireKeyExchangeMessage>(body) ?? throw new JsonException("malformed KeyExchangeResponse");
-        byte[] peerSign = Convert.FromBase64String(response.SignPublicKey!);
-        byte[] peerCrypt = Convert.FromBase64String(response.CryptPublicKey!);
-        byte[] peerSig = Convert.FromBase64String(response.Signature!);
+        byte[] peerSign = Convert.FromBase64String(response.SignPublicKey);
+        byte[] peerCrypt = Convert.FromBase64String(response.CryptPublicKey);
+        byte[] peerSig = Convert.FromBase64String(response.Signature);
         if (!SecureIdentity.VerifyKeyExchange(peerSign, peerCrypt, response.Timestamp, peerSig))
             throw new ClientException(0, "exchange response signature invalid");
         return response;
@@ -129,7 +126,7 @@ public sealed class SyncClient : IDisposable
         if (status != 200) throw new ClientException(status, BodyText(body));
         var response = Wire.Parse<WireTrustConfirmMessage>(body) ?? throw new JsonException("malformed TrustConfirmResponse");
         if (!SecureIdentity.VerifyTrustConfirm(peerSignPublicKeyDer, response.Timestamp,
-                Convert.FromBase64String(response.Signature!)))
+                Convert.FromBase64String(response.Signature)))
             throw new ClientException(0, "confirm response signature invalid");
     }
 

@@ -1,7 +1,6 @@
 namespace AnyPaste.Core.Sync;
 
 using System.Security.Cryptography;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -385,7 +384,7 @@ public static class SyncRoutes
             if (isFileOrImage) item.State = PasteState.Loading;
             var outcome = context.PasteStore.Save(item);
             var id = outcome.Id;
-            var isInsert = outcome is AnyPaste.Core.Database.SaveOutcome.Inserted;
+            var isInsert = outcome is Database.SaveOutcome.Inserted;
 
             // 推式文件同步：发送方在 X-Sync-Mode: push 时先发 item，接收方给 chunk 列表后
             // 发送方再连续 POST chunk + complete。此处在 item 写入后返回 PushPrepare。
@@ -397,7 +396,7 @@ public static class SyncRoutes
                     return SyncHttpServer.Response.Fail(0, "no files index", 500);
                 var token = Guid.NewGuid().ToString();
                 context.PushSessions.Begin(id, token, peer, layout, item);
-                return SyncHttpServer.Response.Json(new AnyPaste.Core.Sync.WirePushPrepareResponse
+                return SyncHttpServer.Response.Json(new WirePushPrepareResponse
                 {
                     PasteId = id,
                     ChunkCount = layout.ChunkCount,

@@ -98,7 +98,7 @@ public sealed class SyncService : IDisposable
         EndpointInfo = new WireEndpointInfo
         {
             DeviceId = AppInstanceId,
-            DeviceName = System.Environment.MachineName,
+            DeviceName = Environment.MachineName,
             Platform = new WirePlatform
             {
                 Name = "Windows",
@@ -129,7 +129,7 @@ public sealed class SyncService : IDisposable
                 adapterName.Contains("openvpn") || adapterName.Contains("tap-windows")) continue;
             foreach (var unicast in adapter.GetIPProperties().UnicastAddresses)
             {
-                if (unicast.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) continue;
+                if (unicast.Address.AddressFamily != AddressFamily.InterNetwork) continue;
                 var host = unicast.Address.ToString();
                 // 169.254.x.x addresses are self-assigned when DHCP fails and can't be reached
                 // across a real LAN.
