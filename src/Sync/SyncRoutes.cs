@@ -5,8 +5,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 
 /// <summary>
-///     /sync/* 与 /pull/* 路由处理（Slice 2，Swift LocalServer 行为）。密文帧为 4 字节 BE 长度
-///     前缀 + AES-GCM（按块）。
+///     /sync/* 与 /pull/* 路由处理（Swift LocalServer 行为）。密文帧为 4 字节 BE 长度
+///     前缀 + AES-CBC（按块）。
 /// </summary>
 public static class SyncRoutes
 {
@@ -14,7 +14,7 @@ public static class SyncRoutes
     {
         var response = Route(request, context);
 
-        // paste 正文加密回传（PullPaste）→ AES-GCM 帧
+        // paste 正文加密回传（PullPaste）→ AES-CBC 帧
         if (request.Header("secure") == "1" && response.Status == 200 && response.Body.Length > 0
             && request.Header("appInstanceId") is { } peer
             && context.PeerStore.TrustedKey(peer) is { } key)
